@@ -193,9 +193,9 @@ namespace PELRETO.Optimization.UI
                 foreach (var constraint in _vm.Constraints)
                 {
                     // A constraint gets its own chart only when it has a graph, is active and its
-                    // graph is set to ShowAll.
+                    // graph is set to Visible.
                     if (constraint.GraphVM != null && constraint.IsActive &&
-                        constraint.GraphVM.GraphVisibility == DSOptimization.UiVisibility.ShowAll)
+                        constraint.GraphVM.GraphVisibility == DSOptimization.UiVisibility.Visible)
                         _charts.Add(new ConvergenceChart(constraint.GraphVM, _vm));
                 }
             }

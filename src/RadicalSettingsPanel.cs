@@ -31,7 +31,7 @@ namespace PELRETO.Optimization.UI
             if (_vm.SecondaryAlgorithm == 0) _vm.SecondaryAlgorithm = NLoptAlgorithm.LN_BOBYQA;
 
             var mode = new DropDown();
-            var modes = new[] { RefreshMode.LiveDataOnly, RefreshMode.Silent, RefreshMode.Debug };
+            var modes = new[] { RefreshMode.Live, RefreshMode.LiveDataOnly, RefreshMode.Silent };
             mode.DataStore = new[] { "Live Geometry and Data", "Live Data", "Silent" };
             // Max(0, …) makes a mode that is not in the list fall back to the first entry rather
             // than leave the selection at -1.
