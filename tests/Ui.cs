@@ -39,19 +39,14 @@ static class Ui
 
     public static Button Button(Control root, string text) => All<Button>(root).First(b => b.Text == text);
 
-    /// <summary>The row whose name box reads name: its text boxes (name, value, min, max), checkbox and slider.</summary>
-    public static (List<TextBox> Boxes, CheckBox Active, Slider Slider) Row(Control root, string name)
-    {
-        var row = (Container)All<TextBox>(root).First(b => b.Text == name).Parent;
-        return (All<TextBox>(row).ToList(), All<CheckBox>(row).Single(), All<Slider>(row).Single());
-    }
+    /// <summary>The editor row whose name box reads name.</summary>
+    public static Container Row(Control root, string name) => (Container)All<TextBox>(root).First(b => b.Text == name).Parent;
 
-    /// <summary>The group row titled title: its value, min and max boxes and its checkbox.</summary>
-    public static (List<TextBox> Boxes, CheckBox Active) Group(Control root, string title)
-    {
-        var row = (Container)All<Label>(root).First(l => l.Text == title).Parent;
-        return (All<TextBox>(row).ToList(), All<CheckBox>(row).Single());
-    }
+    /// <summary>The group row titled title.</summary>
+    public static Container Group(Control root, string title) => (Container)All<Label>(root).First(l => l.Text == title).Parent;
+
+    /// <summary>The index-th text box of a row: a variable's name, value, min and max; a group's value, min and max.</summary>
+    public static TextBox Box(Container row, int index) => All<TextBox>(row).ElementAt(index);
 
     /// <summary>Types text into the box and presses Enter.</summary>
     public static void Type(TextBox box, string text)

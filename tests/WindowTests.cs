@@ -36,8 +36,8 @@ public class WindowTests
         Assert.Contains("[Notice] Stepper does not support", Ui.Output);
         Assert.Contains("[Notice] You've entered multiple objectives.", Ui.Output);
 
-        Ui.Type(Ui.Row(pages[0], "Width").Boxes[1], "3");
-        Assert.Equal("3.00", Ui.Row(pages[1], "Width").Boxes[1].Text);
+        Ui.Type(Ui.Box(Ui.Row(pages[0], "Width"), 1), "3");
+        Assert.Equal("3.00", Ui.Box(Ui.Row(pages[1], "Width"), 1).Text);
         Assert.Equal(3, host.Sliders[0].Value);
     }
 }
