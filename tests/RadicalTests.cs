@@ -50,7 +50,7 @@ public class RadicalTests
         Assert.StartsWith("Best: ", Main.FinalOptimizedValueString);
         Assert.All(_vm.Design.Variables, v => Assert.True(v.ChangesEnabled));
         // Unused components were disabled during the run, and are not once it ended.
-        Assert.True(_host.PreviewRuns - previews <= 1);
+        Assert.Equal(previews + 1, _host.PreviewRuns);
         Assert.False(_host.DisableUnused);
 
         // "Block component disabling" keeps every component running.

@@ -100,6 +100,8 @@ namespace Radical
             }
             finally
             {
+                // The definition is solved whole again, on the best point.
+                Host.DisableUnused = false;
                 foreach (var variable in Design.Variables) variable.SetBestSolution();
                 Design.Solve();
                 OptimizationFinished();
