@@ -126,7 +126,7 @@ public class ConvergenceChart : Drawable
         _top = 22f;
         _plotW = Math.Max(1f, width - _left - right);
         _plotH = Math.Max(1f, height - _top - bottom);
-        var axis = new Pen(Colors.Gray, 1f);
+        using var axis = new Pen(Colors.Gray, 1f);
         g.DrawLine(axis, _left, _top, _left, _top + _plotH);
         g.DrawLine(axis, _left, _top + _plotH, _left + _plotW, _top + _plotH);
 
@@ -181,7 +181,7 @@ public class ConvergenceChart : Drawable
             if (values is null || values.Length == 0)
                 continue;
             var color = Palette[s % Palette.Length];
-            var pen = new Pen(color, 2f);
+            using var pen = new Pen(color, 2f);
             for (var i = 1; i < values.Length; i++)
             {
                 var x1 = XAt(i - 1, denom);
@@ -197,7 +197,7 @@ public class ConvergenceChart : Drawable
             {
                 var x = XAt(i, denom);
                 var y = YAt(values[i], min, max);
-                g.FillEllipse(new SolidBrush(color), x - 2.5f, y - 2.5f, 5f, 5f);
+                g.FillEllipse(color, x - 2.5f, y - 2.5f, 5f, 5f);
             }
             if (names is not null && s < names.Count && !string.IsNullOrEmpty(names[s]))
                 g.DrawText(font, color, _left + 8f + (s % 4) * 110f, _top + 2f + (s / 4) * 14f, names[s]);
@@ -211,7 +211,7 @@ public class ConvergenceChart : Drawable
             if (marker > _count - 1)
                 marker = _count - 1;
             var x = XAt(marker, denom);
-            g.DrawLine(new Pen(Colors.SteelBlue, 1f), x, _top, x, _top + _plotH);
+            g.DrawLine(Colors.SteelBlue, x, _top, x, _top + _plotH);
         }
     }
 

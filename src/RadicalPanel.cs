@@ -21,6 +21,8 @@ namespace PELRETO.Optimization.UI
 
         private Button _play;
         private Button _pause;
+        // The latest run; a new one starts only once it has returned.
+        private System.Threading.Tasks.Task _run = System.Threading.Tasks.Task.CompletedTask;
 
         public RadicalPanel(Radical.RadicalVM vm)
         {
@@ -214,13 +216,14 @@ namespace PELRETO.Optimization.UI
             _play.Visible = false;
             _pause.Visible = true;
             // A fresh token source per run, since a cancelled one cannot be reused.
-            _vm.Cancellation = new System.Threading.CancellationTokenSource();
+            var cancellation = _vm.Cancellation = new System.Threading.CancellationTokenSource();
             try
             {
                 // The token only stops the task before it starts; once Optimize is running,
                 // stopping relies on OptimizationFinished and on Optimize observing the token
                 // itself.
-                await System.Threading.Tasks.Task.Run(() => _vm.Optimize(), _vm.Cancellation.Token);
+                await (_run = _run.ContinueWith(_ => _vm.Optimize(), cancellation.Token,
+                    System.Threading.Tasks.TaskContinuationOptions.LazyCancellation, System.Threading.Tasks.TaskScheduler.Default));
             }
             catch (System.OperationCanceledException) { /* stopped by the user */ }
             catch (System.AggregateException ae) when (ae.InnerExceptions.All(inner => inner is System.OperationCanceledException))
@@ -235,8 +238,9 @@ namespace PELRETO.Optimization.UI
             {
                 MessageBox.Show(this, ex.Message, "Radical");
             }
-            // Runs after success, cancellation or error, so the Start button always returns and
-            // the charts show whatever the run recorded.
+            // Runs after success, cancellation or error, so the Start button returns and the charts
+            // show whatever the run recorded, unless Start was pressed again meanwhile.
+            if (_vm.Cancellation != cancellation) return;
             _pause.Visible = false;
             _play.Visible = true;
             ReloadCharts();

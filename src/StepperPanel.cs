@@ -139,14 +139,6 @@ namespace PELRETO.Optimization.UI {
             body.Add(objectiveRow);
             body.Add(_chartHost, yscale: true);
             body.Add(historyRow);
-            // The step buttons g, s and v also sit in the top row; this row adds them to the body
-            // layout as well.
-            body.Add(new StackLayout {
-                Orientation = Orientation.Horizontal,
-                Spacing = 6,
-                Items = { g, s, v }
-            });
-            body.Add(x);
             body.Add(_objectiveExpander);
             body.Add(_gradientExpander);
             var layout = new DynamicLayout {

@@ -76,6 +76,18 @@ public class RadicalTests
 
         Ui.Button(_panel, "Start").PerformClick();
         Ui.WaitUntil(() => Main.ChartValues.Count > count + 20);
+
+        // Start right after Stop, before the stopped run has returned: the new run keeps Stop shown.
+        Rhino.RhinoApp.InvokeOnUiThread(new System.Action(() =>
+        {
+            System.Threading.Thread.Sleep(200); // the run now waits for the UI thread to redraw
+            Ui.Button(_panel, "Stop").PerformClick();
+            count = Main.ChartValues.Count;
+            Ui.Button(_panel, "Start").PerformClick();
+        }));
+        Ui.WaitUntil(() => Main.ChartValues.Count > count + 20);
+        Assert.True(_panel.IsRunning);
+        Assert.All(_vm.Design.Variables, v => Assert.False(v.ChangesEnabled));
         form.Close();
         Stopped();
         Assert.False(_host.DisableUnused);

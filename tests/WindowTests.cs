@@ -24,6 +24,9 @@ public class WindowTests
         Assert.IsType<StepperPanel>(form.Content);
         Assert.Contains("window shown: Stepper", Ui.Output);
         Assert.Contains("[Notice] Stepper does not support constrained optimization", Ui.Output);
+        // Every button sits in the top row.
+        var top = Ui.Button(form.Content, "Reset").Parent;
+        Assert.All(new[] { "STEP UP", "ISO-STEP", "STEP DOWN", "CALCULATE GRADIENT" }, text => Assert.Same(top, Ui.Button(form.Content, text).Parent));
     }
 
     [Fact]
