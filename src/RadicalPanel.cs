@@ -19,8 +19,8 @@ namespace PELRETO.Optimization.UI
             DefaultSpacing = new Size(6, 6)
         };
 
-        private Button _play;
-        private Button _pause;
+        private Button _start;
+        private Button _stop;
         // The latest run; a new one starts only once it has returned.
         private System.Threading.Tasks.Task _run = System.Threading.Tasks.Task.CompletedTask;
 
@@ -33,16 +33,16 @@ namespace PELRETO.Optimization.UI
 
             ReloadCharts();
 
-            _play = new Button { Text = "Start" };
-            _pause = new Button { Text = "Stop", Visible = false };
+            _start = new Button { Text = "Start" };
+            _stop = new Button { Text = "Stop", Visible = false };
             var reset = new Button { Text = "Reset" };
             var best = new Button { Text = "Best" };
             var export = new Button { Text = "Export CSV" };
             var variables = new Button { Text = "Variables" };
             var settings = new Button { Text = "Settings" };
 
-            _play.Click += OnPlay;
-            _pause.Click += OnPause;
+            _start.Click += OnStart;
+            _stop.Click += OnStop;
             reset.Click += (a, e) => ResetToOriginal();
             best.Click += (a, e) => ApplyBest();
             export.Click += OnExport;
@@ -54,7 +54,7 @@ namespace PELRETO.Optimization.UI
                 Orientation = Orientation.Horizontal,
                 Spacing = 6,
                 Padding = new Padding(8, 8, 8, 0),
-                Items = { _play, _pause, reset, best, export, variables, settings }
+                Items = { _start, _stop, reset, best, export, variables, settings }
             };
 
             var layout = new DynamicLayout
@@ -85,7 +85,7 @@ namespace PELRETO.Optimization.UI
         /// The Stop button is visible exactly while a run is in progress, so its visibility doubles
         /// as the running flag.
         /// </summary>
-        public bool IsRunning => _pause.Visible;
+        public bool IsRunning => _stop.Visible;
 
         public void CancelRunning()
         {
@@ -93,12 +93,12 @@ namespace PELRETO.Optimization.UI
             // is active.
             if (!IsRunning) return;
             // The view model is told first, then the token is cancelled, matching the order in
-            // OnPause.
+            // OnStop.
             _vm.OptimizationFinished();
             if (_vm.Cancellation != null)
                 _vm.Cancellation.Cancel();
-            _pause.Visible = false;
-            _play.Visible = true;
+            _stop.Visible = false;
+            _start.Visible = true;
         }
 
         private Control BuildVariables()
@@ -122,7 +122,7 @@ namespace PELRETO.Optimization.UI
                 var rows = new DynamicLayout();
                 // Every build adds a new "All Variables" group to GroupVars without removing
                 // earlier ones, so calling BuildVariables more than once accumulates groups.
-                var all = new GroupVarVM(_vm, 3, 0);
+                var all = new GroupVarVM(_vm, (int)VarVM.Direction.Undefined, 0);
                 _vm.GroupVars.Add(all);
                 rows.Add(new Label { Text = "Group" });
                 rows.Add(VariableEditors.Header());
@@ -204,7 +204,7 @@ namespace PELRETO.Optimization.UI
             _charts.Create();
         }
 
-        private async void OnPlay(object sender, System.EventArgs e)
+        private async void OnStart(object sender, System.EventArgs e)
         {
             // A run needs at least one active variable; without one it never starts and the
             // buttons stay unchanged.
@@ -213,8 +213,8 @@ namespace PELRETO.Optimization.UI
                 MessageBox.Show(this, "No variables selected!", "Radical");
                 return;
             }
-            _play.Visible = false;
-            _pause.Visible = true;
+            _start.Visible = false;
+            _stop.Visible = true;
             // A fresh token source per run, since a cancelled one cannot be reused.
             var cancellation = _vm.Cancellation = new System.Threading.CancellationTokenSource();
             try
@@ -241,17 +241,17 @@ namespace PELRETO.Optimization.UI
             // Runs after success, cancellation or error, so the Start button returns and the charts
             // show whatever the run recorded, unless Start was pressed again meanwhile.
             if (_vm.Cancellation != cancellation) return;
-            _pause.Visible = false;
-            _play.Visible = true;
+            _stop.Visible = false;
+            _start.Visible = true;
             ReloadCharts();
         }
 
-        private void OnPause(object sender, System.EventArgs e)
+        private void OnStop(object sender, System.EventArgs e)
         {
             _vm.OptimizationFinished();
             if (_vm.Cancellation != null) _vm.Cancellation.Cancel();
-            _pause.Visible = false;
-            _play.Visible = true;
+            _stop.Visible = false;
+            _start.Visible = true;
         }
 
         private void ResetToOriginal()
