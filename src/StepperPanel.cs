@@ -43,32 +43,32 @@ namespace PELRETO.Optimization.UI {
             // inside BuildReadouts.
             BuildReadouts();
             ShowChart();
-            var g = new Button {
+            var stepUp = new Button {
                 Text = "STEP UP"
             };
-            var s = new Button {
+            var isoStep = new Button {
                 Text = "ISO-STEP"
             };
-            var v = new Button {
+            var stepDown = new Button {
                 Text = "STEP DOWN"
             };
-            var x = new Button {
+            var calculateGradient = new Button {
                 Text = "CALCULATE GRADIENT"
             };
-            var r = new Button {
+            var reset = new Button {
                 Text = "Reset"
             };
-            var ex = new Button {
+            var export = new Button {
                 Text = "Export CSV"
             };
-            g.Click += (a, e) => Run(StepperOptimizer.Direction.Increase, false);
-            v.Click += (a, e) => Run(StepperOptimizer.Direction.Decrease, false);
-            s.Click += (a, e) => Run(StepperOptimizer.Direction.Isoperformance, false);
+            stepUp.Click += (a, e) => Run(StepperOptimizer.Direction.Increase, false);
+            stepDown.Click += (a, e) => Run(StepperOptimizer.Direction.Decrease, false);
+            isoStep.Click += (a, e) => Run(StepperOptimizer.Direction.Isoperformance, false);
             // CALCULATE GRADIENT passes gradientOnly, so the direction is ignored and no step is
             // taken.
-            x.Click += (a, e) => Run(StepperOptimizer.Direction.Increase, true);
-            r.Click += OnReset;
-            ex.Click += OnExport;
+            calculateGradient.Click += (a, e) => Run(StepperOptimizer.Direction.Increase, true);
+            reset.Click += OnReset;
+            export.Click += OnExport;
             var objective = new DropDown {
                 DataStore = _vm.ObjectiveNames,
                 SelectedIndex = Math.Max(0, _vm.ObjIndex)
@@ -97,11 +97,11 @@ namespace PELRETO.Optimization.UI {
                 Expanded = true,
                 Content = _objectives
             };
-            var first = new StackLayout {
+            var buttons = new StackLayout {
                 Orientation = Orientation.Horizontal,
                 Spacing = 6,
                 Padding = new Padding(8, 8, 8, 0),
-                Items = { g, s, v, x, r, ex }
+                Items = { stepUp, isoStep, stepDown, calculateGradient, reset, export }
             };
             var objectiveRow = new StackLayout {
                 Orientation = Orientation.Horizontal,
@@ -144,7 +144,7 @@ namespace PELRETO.Optimization.UI {
             var layout = new DynamicLayout {
                 Padding = new Padding(4)
             };
-            layout.Add(first);
+            layout.Add(buttons);
             layout.BeginHorizontal();
             layout.Add(variables);
             layout.Add(new Scrollable {
@@ -443,10 +443,8 @@ namespace PELRETO.Optimization.UI {
             if (_history.Value == _history.MaxValue) {
                 return;
             }
-            var step = _history.Value;
-            RefreshReadouts(step);
+            RefreshReadouts(_history.Value);
             var time = DateTime.Now;
-            _vm.Reset();
             _vm.Reset();
             // Evolution data is updated with an empty gradient list and the time captured before
             // the reset.
